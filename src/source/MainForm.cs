@@ -62,7 +62,7 @@ public sealed class MainForm: Form
         StartPosition = FormStartPosition.CenterScreen;
         Size = new Size(LogicalToDeviceUnits(1280), LogicalToDeviceUnits(820));
         MinimumSize = new Size(LogicalToDeviceUnits(640), LogicalToDeviceUnits(360));
-        try { Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!); } catch { /* sense icona si no es pot extreure */ }
+        try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { /* sense icona si no es pot extreure */ }
 
         _bc = new WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.White };
         _bar = new WebView2 { Dock = DockStyle.Top, Height = LogicalToDeviceUnits(BarHeight), DefaultBackgroundColor = BackColor };
@@ -75,12 +75,17 @@ public sealed class MainForm: Form
         Load += async (_, _) => await InitAsync();
     }
 
+#if MONO
+    // El Windows Forms de Mono no té LogicalToDeviceUnits ni OnDpiChanged: no hi escala res
+    private new int LogicalToDeviceUnits(int value) => value;
+#else
     /// <summary>La barra segueix el DPI d'aquesta finestra: 34 px lògics són 51 px físics a un 150%.</summary>
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
         _bar.Height = LogicalToDeviceUnits(BarHeight);
     }
+#endif
 
     // ------------------------------------------------------------------ inici
     private async Task InitAsync()

@@ -1,0 +1,47 @@
+using ZalvoRio.Models;
+
+namespace ZalvoRio;
+
+/// <summary>Quadre amb les dades de la pàgina activa, amb la cantonada superior dreta a <c>anchor</c>.</summary>
+public sealed class PageInfoDialog: Form
+{
+    public PageInfoDialog(PageInfo info, string? gestioUrl, Point anchor, Action<string> open)
+    {
+        Text = "Informació de la pàgina";
+        FormBorderStyle = FormBorderStyle.FixedDialog;
+        MaximizeBox = false;
+        MinimizeBox = false;
+        ShowInTaskbar = false;
+        StartPosition = FormStartPosition.Manual;
+        AutoSize = true;
+        AutoSizeMode = AutoSizeMode.GrowAndShrink;
+
+        var grid = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Padding = new Padding(12) };
+        void Row(string label, string? value)
+        {
+            grid.Controls.Add(new Label { Text = label, AutoSize = true, Font = new Font(Font, FontStyle.Bold), Margin = new Padding(3, 6, 12, 3) });
+            grid.Controls.Add(new TextBox { Text = value ?? "(cap)", ReadOnly = true, BorderStyle = BorderStyle.None, Width = 420, Margin = new Padding(3, 6, 3, 3) });
+        }
+        Row("Pàgina", info.Page?.ToString());
+        Row("Secció", info.Section);
+        Row("Dreceres", info.Shortcuts.ToString());
+        Row("Registre", info.Record);
+        Row("Títol", info.Title);
+        Row("URL", info.Url);
+
+        if (gestioUrl is not null)
+        {
+            var link = new LinkLabel { Text = "Gestiona les dreceres", AutoSize = true, Margin = new Padding(3, 12, 3, 3) };
+            link.LinkClicked += (_, _) => open(gestioUrl);
+            grid.Controls.Add(link);
+            grid.SetColumnSpan(link, 2);
+        }
+
+        var close = new Button { Text = "Tanca", DialogResult = DialogResult.Cancel, Anchor = AnchorStyles.Right, Margin = new Padding(3, 12, 3, 3) };
+        grid.Controls.Add(close, 1, 7);
+        CancelButton = close;
+        Controls.Add(grid);
+
+        Load += (_, _) => Location = new Point(anchor.X - Width, anchor.Y);
+    }
+}
