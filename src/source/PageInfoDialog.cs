@@ -19,8 +19,8 @@ public sealed class PageInfoDialog: Form
         var grid = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Padding = new Padding(12) };
         void Row(string label, string? value)
         {
-            grid.Controls.Add(new Label { Text = label, AutoSize = true, Font = new Font(Font, FontStyle.Bold), Margin = new Padding(3, 6, 12, 3) });
-            grid.Controls.Add(new TextBox { Text = value ?? "(cap)", ReadOnly = true, BorderStyle = BorderStyle.None, Width = 420, Margin = new Padding(3, 6, 3, 3) });
+            grid.Controls.Add(new Label { Text = label, AutoSize = true, Font = new Font(Font, FontStyle.Bold) });
+            grid.Controls.Add(new TextBox { Text = value ?? "(cap)", ReadOnly = true, BorderStyle = BorderStyle.None, Width = 420 });
         }
         Row("Pàgina", info.Page?.ToString());
         Row("Secció", info.Section);
@@ -31,13 +31,13 @@ public sealed class PageInfoDialog: Form
 
         if (gestioUrl is not null)
         {
-            var link = new LinkLabel { Text = "Gestiona les dreceres", AutoSize = true, Margin = new Padding(3, 12, 3, 3) };
+            var link = new LinkLabel { Text = "Gestiona les dreceres", AutoSize = true };
             link.LinkClicked += (_, _) => open(gestioUrl);
             grid.Controls.Add(link);
             grid.SetColumnSpan(link, 2);
         }
 
-        var close = new Button { Text = "Tanca", DialogResult = DialogResult.Cancel, Anchor = AnchorStyles.Right, Margin = new Padding(3, 12, 3, 3) };
+        var close = new Button { Text = "Tanca", DialogResult = DialogResult.Cancel, Anchor = AnchorStyles.Right };
         grid.Controls.Add(close, 1, 7);
         CancelButton = close;
         Controls.Add(grid);

@@ -1,7 +1,6 @@
-// SUBSTITUT de Microsoft Edge WebView2 per a les compilacions amb Mono: el navegador real necessita Windows.
-// No és cap navegador: només els membres que crida el projecte, amb les signatures del paquet real.
-// Navigate() fa passar els esdeveniments d'una navegació sense xarxa; el costat de la pàgina el juguen els tests
-// (SendFromPage, SetTitleFromPage, OpenWindowFromPage, CloseFromPage). El control pinta l'adreça, el títol i el darrer missatge.
+// SUBSTITUT de Microsoft Edge WebView2 per a Mono (el real necessita Windows): cap navegador, només els membres que crida
+// el projecte, amb les signatures del paquet real. Navigate() fa passar els esdeveniments sense xarxa; el costat de la pàgina
+// el juguen els tests (SendFromPage...). El control pinta l'adreça, el títol i el darrer missatge.
 using System.Drawing;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -76,12 +75,12 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2Settings
     {
-        public bool AreDefaultContextMenusEnabled { get; set; } = true;
-        public bool AreDevToolsEnabled { get; set; } = true;
-        public bool IsZoomControlEnabled { get; set; } = true;
-        public bool IsStatusBarEnabled { get; set; } = true;
-        public bool AreBrowserAcceleratorKeysEnabled { get; set; } = true;
-        public bool IsSwipeNavigationEnabled { get; set; } = true;
+        public bool AreDefaultContextMenusEnabled { get; set; }
+        public bool AreDevToolsEnabled { get; set; }
+        public bool IsZoomControlEnabled { get; set; }
+        public bool IsStatusBarEnabled { get; set; }
+        public bool AreBrowserAcceleratorKeysEnabled { get; set; }
+        public bool IsSwipeNavigationEnabled { get; set; }
     }
 
     public sealed class CoreWebView2

@@ -5,8 +5,6 @@ namespace NorthwindBC.Tests;
 
 public class MainFormTests
 {
-    private const string Record = "Fitxa client - 10000 · Adatum";
-
     [Fact]
     public void Start_ServesTheBarAndOpensBc()
     {
@@ -19,7 +17,9 @@ public class MainFormTests
         shell.Bc.SetTitleFromPage("Clients");
         Assert.Equal("Northwind BC - Clients", shell.Form.Text);
 
-        using var http = new Shell(Shell.Temp("""{"bcUrl":"http://businesscentral.dynamics.com/"}"""));
+        var path = Path.GetTempFileName();
+        File.WriteAllText(path, """{"bcUrl":"http://businesscentral.dynamics.com/"}""");
+        using var http = new Shell(path);
         Assert.Equal(Shell.Fallback, http.Bc.Source);
     }
 
@@ -28,8 +28,10 @@ public class MainFormTests
     [InlineData("{ trencat")]
     public void ConfigFailure_FallsBackAndSaysSo(string? text)
     {
+        var path = Path.GetTempFileName();
+        if (text is null) File.Delete(path); else File.WriteAllText(path, text);
         var logged = Shell.Logged("Config");
-        using var shell = new Shell(text is null ? Path.Combine(Path.GetTempPath(), "no-hi-es.json") : Shell.Temp(text));
+        using var shell = new Shell(path);
         Assert.Equal(Shell.Fallback, shell.Bc.Source);
         Assert.Equal("No s'han pogut carregar les dreceres", shell.BarMessage);
         Assert.Equal(logged + 1, Shell.Logged("Config"));
@@ -39,14 +41,14 @@ public class MainFormTests
     public void Shortcuts_FollowTheBcPage()
     {
         using var shell = new Shell(Shell.Example);
-        shell.Page("&page=21", Record);
+        shell.Page("&page=21");
         Assert.Equal("tiles", shell.BarState.GetProperty("state").GetString());
         var groups = shell.BarState.GetProperty("groups").EnumerateArray().ToList();
         Assert.Equal(["Tramuntana", "IRIS"], groups.Select(g => g.GetProperty("tool").GetString()));
         Assert.Equal(["#0a7d5a", "#6b3fa0"], groups.Select(g => g.GetProperty("color").GetString()));
         Assert.Equal("https://tramuntana.example/clients/10000", groups[0].GetProperty("items")[0].GetProperty("url").GetString());
 
-        shell.Page("&page=99", Record);
+        shell.Page("&page=99");
         Assert.Equal("No hi ha dreceres per a aquesta pàgina", shell.BarMessage);
         shell.Page("", "Business Central");
         Assert.StartsWith("Obre una secció de Business Central", shell.BarMessage);
@@ -56,7 +58,7 @@ public class MainFormTests
     public void Open_OnlyAShownUrl()
     {
         using var shell = new Shell(Shell.Example);
-        shell.Page("&page=21", Record);
+        shell.Page("&page=21");
         var logged = Shell.Logged("OpenExternal");   // sota Mono, Process.Start d'una URL falla i es registra
         shell.Bar.SendFromPage("""{"type":"open","url":"https://tramuntana.example/clients/10000"}""");
         shell.Bar.SendFromPage("""{"type":"open","url":"https://tramuntana.example/altres"}""");
@@ -67,7 +69,7 @@ public class MainFormTests
     public void More_MenuByTool()
     {
         using var shell = new Shell(Shell.Example);
-        shell.Page("&page=21", Record);
+        shell.Page("&page=21");
         shell.Bar.SendFromPage("""{"type":"more","urls":["https://tramuntana.example/clients","https://iris.example/incidencies?client=10000"],"x":900,"y":34}""");
         var field = typeof(MainForm).GetField("_moreMenu", BindingFlags.NonPublic | BindingFlags.Instance)!;
         Shell.Until(() => field.GetValue(shell.Form) is not null);
@@ -83,7 +85,7 @@ public class MainFormTests
     public void Info_ShowsTheBcPage()
     {
         using var shell = new Shell(Shell.Example);
-        shell.Page("&page=21", Record);
+        shell.Page("&page=21");
         Control[]? shown = null;
         using var timer = new System.Windows.Forms.Timer { Interval = 50, Enabled = true };   // el diàleg és modal: el llegeix i el tanca el temporitzador
         timer.Tick += (_, _) =>

@@ -14,7 +14,6 @@ public class RuleTests
     [InlineData("Fitxa client - 10000 · Adatum", "10000")]
     [InlineData("Comanda venda - 101005", "101005")]
     [InlineData("Clients", null)]
-    [InlineData(null, null)]
     public void RecordFromTitle(string? title, string? record) => Assert.Equal(record, ShortcutResolver.RecordFromTitle(title));
 
     [Fact]

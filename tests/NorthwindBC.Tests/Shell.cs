@@ -33,17 +33,10 @@ public sealed class Shell : IDisposable
     public string? BarMessage => BarState.GetProperty("message").GetString();
 
     /// <summary>BC navega a la pàgina i en posa el títol.</summary>
-    public void Page(string query, string title)
+    public void Page(string query, string title = "Fitxa client - 10000 · Adatum")
     {
         Bc.Navigate(BcUrl + query);
         Bc.SetTitleFromPage(title);
-    }
-
-    public static string Temp(string text)
-    {
-        var path = Path.GetTempFileName();
-        File.WriteAllText(path, text);
-        return path;
     }
 
     /// <summary>Les línies del registre d'errors amb aquest context.</summary>
@@ -55,12 +48,7 @@ public sealed class Shell : IDisposable
 
     public static void Until(Func<bool> done)
     {
-        var end = DateTime.Now.AddSeconds(5);
-        while (!done() && DateTime.Now < end)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
+        for (var end = DateTime.Now.AddSeconds(5); !done() && DateTime.Now < end; Thread.Sleep(10)) Application.DoEvents();
         Assert.True(done());
     }
 
