@@ -182,7 +182,7 @@ namespace Microsoft.Web.WebView2.WinForms
             base.OnPaint(e);
             if (CoreWebView2 is { } core)
                 TextRenderer.DrawText(e.Graphics, $"{core.Source}\n{core.DocumentTitle}\n{core.LastMessageToPage}",
-                    Font, ClientRectangle, ForeColor, TextFormatFlags.WordBreak);
+                    Font, ClientRectangle, ForeColor, TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
         }
     }
 }
