@@ -17,9 +17,10 @@ public sealed class PageInfoDialog: Form
         AutoSizeMode = AutoSizeMode.GrowAndShrink;
 
         var grid = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Padding = new Padding(12) };
+        var bold = new Font(Font, FontStyle.Bold);
         void Row(string label, string? value)
         {
-            grid.Controls.Add(new Label { Text = label, AutoSize = true, Font = new Font(Font, FontStyle.Bold) });
+            grid.Controls.Add(new Label { Text = label, AutoSize = true, Font = bold });
             grid.Controls.Add(new TextBox { Text = value ?? "(cap)", ReadOnly = true, BorderStyle = BorderStyle.None, Width = 420 });
         }
         Row("Pàgina", info.Page?.ToString());
