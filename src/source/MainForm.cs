@@ -158,8 +158,7 @@ public sealed class MainForm: Form
             try
             {
                 using var doc = JsonDocument.Parse(e.WebMessageAsJson);
-                var type = doc.RootElement.GetProperty("type").GetString();
-                switch (type)
+                switch (doc.RootElement.GetProperty("type").GetString())
                 {
                     // La barra només rep el seu estat un cop és a punt de pintar-lo
                     case "ready":
@@ -227,9 +226,8 @@ public sealed class MainForm: Form
             });
             foreach (var item in items)
             {
-                var url = item.Url;
                 var entry = new ToolStripMenuItem(item.Label) { ToolTipText = string.IsNullOrWhiteSpace(item.Hover) ? null : item.Hover };
-                entry.Click += (_, _) => OpenExternal(url);
+                entry.Click += (_, _) => OpenExternal(item.Url);
                 menu.Items.Add(entry);
             }
         }
